@@ -574,6 +574,7 @@ namespace ObroVia
                     {
                         _logManager.Warn(string.Format("Le fichier {0} est vide ou plein d'espace on le supprime.", file));
                         File.Delete(file);
+                        continue;
                     }
 
                     // Files still open are skipped and retried on the next pass.
@@ -841,16 +842,15 @@ namespace ObroVia
 
         private void SendMailError(string message, Exception ex)
         {
-            // Mail goes out only when an exception is given. With a null exception nothing is
-            // mailed.
+            // The exception's details are added when one is given; the mail goes out in every case.
             if (ex != null)
             {
                 message += Environment.NewLine + string.Format(" Exception : {0}", ex.Message) + Environment.NewLine +
                     string.Format(" Stack Trace : {0}", ex.StackTrace) + Environment.NewLine +
                     string.Format(" Inner Exception : {0}", ex.InnerException);
-                MailTools.SendMailframework("alerts@support.example", "sync-notifier@mailer.example",
-                    string.Format("[BDKapp]Probléme synchro Vega-Serveur ({0})", _licence), message, "", "");
             }
+            MailTools.SendMailframework("alerts@support.example", "sync-notifier@mailer.example",
+                string.Format("[BDKapp]Probléme synchro Vega-Serveur ({0})", _licence), message, "", "");
         }
         #endregion Private Methods
     }

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Management;
 using System.ServiceProcess;
 using WindowsInstaller;
+using Installer = WindowsInstaller.Installer;
 
 namespace ObroVia.Tools
 {

@@ -178,6 +178,7 @@ namespace ObroVia.Tools.Configuration
         public const string KeyProduction = "Production";
         public const string KeyModeUP = "ModeUP";
         public const string KeyNbDayKeepLog = "NbDayKeepLog";
+        public const string KeyURLBDKappServer = "URLBDKappServer";
 
         /// <summary>
         /// Read can be called again at any time, and SaveValue does so after each save, so the
@@ -240,6 +241,9 @@ namespace ObroVia.Tools.Configuration
                 _versionBdKappCGU = ConfigurationManager.AppSettings[KeyVersionBDKappCGU].ToString();
             if (ConfigurationManager.AppSettings[KeyVersionBDKappData] != null && ConfigurationManager.AppSettings[KeyVersionBDKappData] != "")
                 _versionBdKappData = ConfigurationManager.AppSettings[KeyVersionBDKappData].ToString();
+            // The test server (used when Production is false) can be pointed at another host.
+            if (ConfigurationManager.AppSettings[KeyURLBDKappServer] != null && ConfigurationManager.AppSettings[KeyURLBDKappServer] != "")
+                Const.URLBDKappServer = ConfigurationManager.AppSettings[KeyURLBDKappServer];
             if (ConfigurationManager.AppSettings[KeyNbDayKeepLog] != null && ConfigurationManager.AppSettings[KeyNbDayKeepLog] != "" && !int.TryParse(ConfigurationManager.AppSettings[KeyNbDayKeepLog], out _nbDayKeepLog))
                 _nbDayKeepLog = 31;
         }
