@@ -5,9 +5,11 @@ using ObroVia.Tools.IO;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
+using System.Text;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Web.Http;
@@ -319,6 +321,9 @@ namespace ObroVia
                 HttpSelfHostConfiguration config = new HttpSelfHostConfiguration("http://localhost:" + CalravanConfigurationManager.PortLocal);
 
                 config.MapHttpAttributeRoutes();
+                // [Authorize] needs a principal, which the self-host gives to nobody: callers
+                // authenticate in HTTP Basic with the web-service pair.
+                config.MessageHandlers.Add(new BasicAuthenticationHandler());
 
                 config.Routes.MapHttpRoute(
                     name: "API BDKapp Local",
@@ -853,5 +858,27 @@ namespace ObroVia
                 string.Format("[BDKapp]Probléme synchro Vega-Serveur ({0})", _licence), message, "", "");
         }
         #endregion Private Methods
+
+        #region Private Classes
+
+        /// <summary>
+        /// Authentifie en HTTP Basic les appels du WS local avec le couple LoginWS / PasswordWS;
+        /// sans ce couple la requête reste anonyme et [Authorize] répond 401.
+        /// </summary>
+        private class BasicAuthenticationHandler : DelegatingHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                var authorization = request.Headers.Authorization;
+                if (authorization != null && authorization.Scheme == "Basic"
+                    && authorization.Parameter == Convert.ToBase64String(Encoding.UTF8.GetBytes(Const.LoginWS + ":" + Const.PasswordWS)))
+                {
+                    request.GetRequestContext().Principal = new GenericPrincipal(new GenericIdentity(Const.LoginWS, "Basic"), null);
+                }
+                return base.SendAsync(request, cancellationToken);
+            }
+        }
+
+        #endregion Private Classes
     }
 }

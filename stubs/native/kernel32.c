@@ -143,8 +143,7 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
             in = match;
             found |= match;
         } else if (in && !done && entry(line, end, key, &ve)) {
-            put(&out, key, strlen(key));
-            put(&out, "=", 1);
+            put(&out, line, (const char *)memchr(line, '=', end - line) + 1 - line);
             put(&out, val, strlen(val));
             put(&out, end > line && end[-1] == '\r' ? "\r" : "", end > line && end[-1] == '\r');
             put(&out, "\n", next > end);

@@ -255,7 +255,8 @@ namespace ObroVia.Controllers
                     return Request.CreateResponse(HttpStatusCode.BadRequest, false,
                         Configuration.Formatters.JsonFormatter);
                 }
-                var ordersDir = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence,
+                // In local mode the files sit under the WebDAV path itself, as in the lists.
+                var ordersDir = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, CalravanConfigurationManager.WsLocal ? "" : licence,
                     Const.NameOrdersDirectory);
                 var path = Path.Combine(ordersDir, namefile);
                 if (!IsInsideFolder(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence))
@@ -292,7 +293,8 @@ namespace ObroVia.Controllers
                     _logManager.Error("Erreur dans AcknowledgeExport l'un des paramétre est null ou vide");
                     return Request.CreateResponse(HttpStatusCode.BadRequest, false, Configuration.Formatters.JsonFormatter);
                 }
-                string exportDir = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence,
+                // In local mode the files sit under the WebDAV path itself, as in the lists.
+                string exportDir = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, CalravanConfigurationManager.WsLocal ? "" : licence,
                     Const.NameExportDirectory);
                 string path = Path.Combine(exportDir, namefile);
                 if (!IsInsideFolder(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence))
@@ -316,6 +318,19 @@ namespace ObroVia.Controllers
                 _logManager.Fatal($"Exception dans l'accusé de reception d'un export pour la licence {licence} : {namefile}.", e);
                 return Request.CreateResponse(HttpStatusCode.InternalServerError, false, Configuration.Formatters.JsonFormatter);
             }
+        }
+
+        /// <summary>
+        /// Dossier de réception des envois : App_Data/uploads du site, ou du dossier de l'application
+        /// hors IIS (HttpContext.Current est null sous le self-host), créé s'il manque.
+        /// </summary>
+        private static string GetUploadDirectory()
+        {
+            var root = HttpContext.Current != null
+                ? HttpContext.Current.Server.MapPath("~/App_Data/uploads")
+                : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "uploads");
+            Directory.CreateDirectory(root);
+            return root;
         }
 
         private static bool IsInsideFolder(string baseDir, string path)
@@ -347,7 +362,7 @@ namespace ObroVia.Controllers
 		            _logManager.Error("Le média n'est pas supporté et n'est pas bon pour l'upload");
 		            throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.UnsupportedMediaType));
 		        }
-                var root = HttpContext.Current.Server.MapPath("~/App_Data/uploads");
+                var root = GetUploadDirectory();
 		        _logManager.Debug("Récupération du dossier Root " + root);
                 var provider = new StreamProvider(root);
 
@@ -411,7 +426,7 @@ namespace ObroVia.Controllers
                     _logManager.Error("Le média n'est pas supporté et n'est pas bon pour l'upload");
                     throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.UnsupportedMediaType));
                 }
-                var root = HttpContext.Current.Server.MapPath("~/App_Data/uploads");
+                var root = GetUploadDirectory();
                 _logManager.Debug("Récupération du dossier Root " + root);
                 var provider = new StreamProvider(root);
 

@@ -125,11 +125,11 @@ namespace ObroVia.Services
                 // A forced value is written only when the local value is null, empty or
                 // whitespace, so a value already set locally is never overwritten by the
                 // webservice.
-                if (String.IsNullOrWhiteSpace(vName) && vName != conf.Value)
+                if (String.IsNullOrWhiteSpace(vName) && vName != conf.Value.ToString())
                 {
                     // The forced value is also skipped when it equals the default read through the
                     // matching property.
-                    if (vDefaut != conf.Value)
+                    if (vDefaut != conf.Value.ToString())
                     {
                         SauvegardeConfigurationManager.Instance.SaveValue(conf.Key.ToString(), conf.Value.ToString());
                     }

@@ -205,14 +205,14 @@ namespace ObroVia.Tools.Configuration
         /// Message d'ouverture de popup
         /// </summary>
         [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        [CustomAttributName("MessageConfirmation")]
+        [CustomAttributName("ConfirmationMessage")]
         public string MessageConfirmation { get => _messageConfirmation; set => _messageConfirmation = value; }
 
         /// <summary>
         /// Message par défaut d'ouverture de la popup de copie sur support amovible.
         /// </summary>
         [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        [CustomAttributName("MessageCopyKeyRunning")]
+        [CustomAttributName("RunningCopyKeyMessage")]
         public string MessageCopyKeyRunning { get => _messageCopyKeyRunning; set => _messageCopyKeyRunning = value; }
 
         /// <summary>
@@ -289,16 +289,12 @@ namespace ObroVia.Tools.Configuration
             // Si la clé est présente dans la config
             if (ConfigurationManager.AppSettings[KEY_CONFIRMATIONMESSAGE] != null && ConfigurationManager.AppSettings[KEY_CONFIRMATIONMESSAGE] != "")
             {
-                // The key read here, ConfirmationMessage, is not the name given in the property's
-                // attribute.
                 _messageConfirmation = ConfigurationManager.AppSettings[KEY_CONFIRMATIONMESSAGE].ToString();
             }
 
             // Si la clé est présente dans la config
             if (ConfigurationManager.AppSettings[KEY_COPYKEYRUNNING] != null && ConfigurationManager.AppSettings[KEY_COPYKEYRUNNING] != "")
             {
-                // The key read here, RunningCopyKeyMessage, is not the name given in the
-                // property's attribute.
                 _messageCopyKeyRunning = ConfigurationManager.AppSettings[KEY_COPYKEYRUNNING].ToString();
             }
         }
