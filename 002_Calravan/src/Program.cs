@@ -20,7 +20,8 @@ namespace Calravan
         private const int SW_HIDE = 0;
         private const int SW_SHOW = 5;
 
-        [DllImport("kernel32.dll")]
+        // Named without ".dll": Mono maps "kernel32.dll" to a few internal functions only.
+        [DllImport("kernel32")]
         private static extern nint GetConsoleWindow();
 
         [DllImport("user32.dll")]
