@@ -579,7 +579,6 @@ namespace ObroVia
                     {
                         _logManager.Warn(string.Format("Le fichier {0} est vide ou plein d'espace on le supprime.", file));
                         File.Delete(file);
-                        continue;
                     }
 
                     // Files still open are skipped and retried on the next pass.
