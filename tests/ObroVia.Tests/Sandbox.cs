@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,6 +50,26 @@ namespace ObroVia.Tests
                 Directory.CreateDirectory(Path.Combine(server, licence, name));
             }
             return Path.Combine(server, licence);
+        }
+
+        /// <summary>CalravanManager's Init and Start against a WebDAV server on folder, then Stop once whileRunning ends.</summary>
+        public static async Task RunManager(string server, Func<Task> whileRunning)
+        {
+            using (var rclone = new Rclone("webdav", server, Const.LoginWEBDVA, Const.PasswordWEBDVA))
+            {
+                Const.URLBDKappServer = rclone.Url;
+                var manager = new CalravanManager();
+                await manager.Init();
+                manager.Start();
+                try
+                {
+                    await whileRunning();
+                }
+                finally
+                {
+                    manager.Stop();
+                }
+            }
         }
 
         public static int FreePort()

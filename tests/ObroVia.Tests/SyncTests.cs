@@ -10,24 +10,9 @@ namespace ObroVia.Tests
     {
         private static readonly string ClientFolder = CalravanConfigurationManager.PathClientDirectoryVega;
 
-        /// <summary>Init and Start against a WebDAV server, then Stop once the condition holds.</summary>
-        private static async Task RunSync(string server, System.Func<bool> done)
+        private static Task RunSync(string server, System.Func<bool> done)
         {
-            using (var rclone = new Rclone("webdav", server, Const.LoginWEBDVA, Const.PasswordWEBDVA))
-            {
-                Const.URLBDKappServer = rclone.Url;
-                var manager = new CalravanManager();
-                await manager.Init();
-                manager.Start();
-                try
-                {
-                    Sandbox.WaitFor(done);
-                }
-                finally
-                {
-                    manager.Stop();
-                }
-            }
+            return Sandbox.RunManager(server, () => Task.Run(() => Sandbox.WaitFor(done)));
         }
 
         [Fact]

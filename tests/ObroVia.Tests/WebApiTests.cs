@@ -40,40 +40,37 @@ namespace ObroVia.Tests
         {
             var licence = "LIC" + Guid.NewGuid().ToString("N").Substring(0, 8);
             using (new Sandbox(licence))
-            using (var rclone = new Rclone("webdav", Sandbox.NewFolder(), Const.LoginWEBDVA, Const.PasswordWEBDVA))
             {
                 var share = LocalShare();
                 File.WriteAllText(Path.Combine(share, "Exports", "20261201_export.txt"), "e");
                 File.WriteAllText(Path.Combine(share, "Orders", "20261201_order.txt"), "o");
-                Const.URLBDKappServer = rclone.Url;
                 CalravanConfigurationManager.WsLocal = true;
                 CalravanConfigurationManager.PortLocal = Sandbox.FreePort();
-                var manager = new CalravanManager();
-                await manager.Init();
-                manager.Start();
                 try
                 {
-                    var client = new HttpClient { BaseAddress = new Uri("http://localhost:" + CalravanConfigurationManager.PortLocal + "/api/BDKapp/") };
-                    Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("Help")).StatusCode);
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Const.LoginWS + ":x")));
-                    Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("Help")).StatusCode);
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Const.LoginWS + ":" + Const.PasswordWS)));
+                    await Sandbox.RunManager(Sandbox.NewFolder(), async () =>
+                    {
+                        var client = new HttpClient { BaseAddress = new Uri("http://localhost:" + CalravanConfigurationManager.PortLocal + "/api/BDKapp/") };
+                        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("Help")).StatusCode);
+                        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Const.LoginWS + ":x")));
+                        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("Help")).StatusCode);
+                        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Const.LoginWS + ":" + Const.PasswordWS)));
 
-                    Assert.Equal("\"Api de communication entre Vega et BDKapp\"", await client.GetStringAsync("Help"));
-                    Assert.Equal("[\"20261201_export.txt\"]", await client.GetStringAsync(licence + "/exports"));
-                    Assert.Equal("[\"20261201_order.txt\"]", await client.GetStringAsync(licence + "/orders"));
-                    Assert.Equal("true", await client.GetStringAsync(licence + "/AcknowledgeOrder/20261201_order.txt"));
-                    Assert.False(File.Exists(Path.Combine(share, "Orders", "20261201_order.txt")));
-                    Assert.True(LastConnection(licence) > DateTime.Now.AddMinutes(-1));
-                    Assert.Contains("\"VersionBdKappData\":\"1\"", await client.GetStringAsync("Version"));
+                        Assert.Equal("\"Api de communication entre Vega et BDKapp\"", await client.GetStringAsync("Help"));
+                        Assert.Equal("[\"20261201_export.txt\"]", await client.GetStringAsync(licence + "/exports"));
+                        Assert.Equal("[\"20261201_order.txt\"]", await client.GetStringAsync(licence + "/orders"));
+                        Assert.Equal("true", await client.GetStringAsync(licence + "/AcknowledgeOrder/20261201_order.txt"));
+                        Assert.False(File.Exists(Path.Combine(share, "Orders", "20261201_order.txt")));
+                        Assert.True(LastConnection(licence) > DateTime.Now.AddMinutes(-1));
+                        Assert.Contains("\"VersionBdKappData\":\"1\"", await client.GetStringAsync("Version"));
 
-                    var upload = new MultipartFormDataContent { { new StringContent(licence), "Licence" }, { new ByteArrayContent(Encoding.ASCII.GetBytes("%PDF")), "file", "bilan.pdf" } };
-                    Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("", upload)).StatusCode);
-                    Assert.Equal("%PDF", File.ReadAllText(Path.Combine(share, "PDF_Bilan", "bilan.pdf")));
+                        var upload = new MultipartFormDataContent { { new StringContent(licence), "Licence" }, { new ByteArrayContent(Encoding.ASCII.GetBytes("%PDF")), "file", "bilan.pdf" } };
+                        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("", upload)).StatusCode);
+                        Assert.Equal("%PDF", File.ReadAllText(Path.Combine(share, "PDF_Bilan", "bilan.pdf")));
+                    });
                 }
                 finally
                 {
-                    manager.Stop();
                     CalravanConfigurationManager.WsLocal = false;
                 }
             }

@@ -10,9 +10,6 @@ namespace WebDAVClient.Helpers
         public WebDAVException(string method, string url, HttpStatusCode status)
             : base(string.Format("{0} {1} : {2} {3}", method, url, (int)status, status))
         {
-            StatusCode = status;
         }
-
-        public HttpStatusCode StatusCode { get; private set; }
     }
 }
