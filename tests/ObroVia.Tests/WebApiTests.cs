@@ -101,16 +101,28 @@ namespace ObroVia.Tests
         }
 
         [Fact]
-        public void Acknowledge_RefusesBlankOrEscapingNames()
+        public async Task Acknowledge_Lists_AndUploads_RefuseBlankOrEscapingNames()
         {
             var share = LocalShare();
             File.WriteAllText(Path.Combine(share, "secret.txt"), "");
+            File.WriteAllText(Path.Combine(share, "Orders", "20261210_other.txt"), "other");
             var controller = new BDKappController { Request = new HttpRequestMessage(), Configuration = new HttpConfiguration() };
 
             Assert.Equal(HttpStatusCode.BadRequest, controller.AcknowledgeOrder("LIC", " ").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, controller.AcknowledgeOrder("..", "x").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, controller.AcknowledgeExport("LIC", "../../secret.txt").StatusCode);
             Assert.True(File.Exists(Path.Combine(share, "secret.txt")));
+
+            // With the WebDAV folder one level down, a licence of ".." would name the share itself.
+            WSBDKappConfigurationManager.Instance.DirectoryWebDav = Directory.CreateDirectory(Path.Combine(share, "web")).FullName;
+            Assert.Equal(HttpStatusCode.BadRequest, Assert.Throws<HttpResponseException>(() => controller.GetAllOrdersByDate("..", "2026")).Response.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Assert.Throws<HttpResponseException>(() => controller.ListOrders("..")).Response.StatusCode);
+            foreach (var upload in new Func<Task<HttpResponseMessage>>[] { controller.UploadFile, controller.UploadMaintenance })
+            {
+                controller.Request.Content = new MultipartFormDataContent { { new StringContent(upload == controller.UploadFile ? "../escaped" : "../../escaped"), "Licence" }, { new ByteArrayContent(Encoding.ASCII.GetBytes("%PDF")), "file", "escaped.pdf" } };
+                Assert.Equal(HttpStatusCode.BadRequest, (await upload()).StatusCode);
+            }
+            Assert.False(Directory.Exists(Path.Combine(share, "escaped")));
         }
     }
 }

@@ -45,6 +45,7 @@ namespace ObroVia.Controllers
         {
             _logManager.Debug("La licence " + licence + " demande la liste des export");
             List<string> lstFiles = new List<string>();
+            if (!IsLicenceFolder(licence)) throw new HttpResponseException(HttpStatusCode.BadRequest);
             try
             {
                 string strDir;
@@ -85,6 +86,7 @@ namespace ObroVia.Controllers
         {
             _logManager.Debug("La licence " + licence + " demande la liste des ordres");
             List<string> lstFiles = new List<string>();
+            if (!IsLicenceFolder(licence)) throw new HttpResponseException(HttpStatusCode.BadRequest);
             try
             {
                 string strDir;
@@ -125,6 +127,7 @@ namespace ObroVia.Controllers
         {
             _logManager.Debug("La licence " + licence + " demande la liste des exports par date " + date);
             List<string> lstFiles = new List<string>();
+            if (!IsLicenceFolder(licence)) throw new HttpResponseException(HttpStatusCode.BadRequest);
             try
             {
                 string strDir;
@@ -166,6 +169,7 @@ namespace ObroVia.Controllers
         {
             _logManager.Debug("La licence " + licence + " demande la liste des ordres par date " + date);
             List<string> lstFiles = new List<string>();
+            if (!IsLicenceFolder(licence)) throw new HttpResponseException(HttpStatusCode.BadRequest);
             try
             {
                 string strDir;
@@ -209,6 +213,7 @@ namespace ObroVia.Controllers
         public string GetAllOrdersByDate(string licence, string date)
         {
             _logManager.Debug($"La licence {licence} demande la concaténation de tous les ordres par date {date}");
+            if (!IsLicenceFolder(licence)) throw new HttpResponseException(HttpStatusCode.BadRequest);
             try
             {
                 string strDir;
@@ -341,6 +346,20 @@ namespace ObroVia.Controllers
             return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// Vrai si le dossier de la licence est dans le dossier WebDav; les appels refusent (400) une
+        /// licence qui en sort, avant toute lecture ou création.
+        /// </summary>
+        private bool IsLicenceFolder(string licence)
+        {
+            if (IsInsideFolder(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence)))
+            {
+                return true;
+            }
+            _logManager.Error($"La licence {licence} ne désigne pas un dossier du WebDav.");
+            return false;
+        }
+
         [Route("api/BDKapp/Version")]
         [HttpGet]
         public BDkappVersion GetVersion()
@@ -370,6 +389,11 @@ namespace ObroVia.Controllers
         		
                 
                 _logManager.Debug("On vient de parser le streamProvider ");
+                if (!IsLicenceFolder(provider.PersonnalParameter["Licence"]))
+                {
+                    provider.FileData.ToList().ForEach(file => File.Delete(file.LocalFileName));
+                    return Request.CreateResponse(HttpStatusCode.BadRequest);
+                }
                 if (!Directory.Exists(Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, provider.PersonnalParameter["Licence"])))
 		        {
 		            _logManager.Info($"Création des répertoire pour la licence {provider.PersonnalParameter["Licence"]}.");
@@ -399,8 +423,8 @@ namespace ObroVia.Controllers
 		            {
 		                File.Copy(file.LocalFileName, destFileName);
 		                _logManager.Debug($"On copie {file.LocalFileName} dans {destFileName}");
-                        File.Delete(file.LocalFileName);
 		            }
+                    File.Delete(file.LocalFileName);
 		        }
 		        _logManager.Debug("On crée la réponse.");
 		        _ctx.UpdateLastConnectionDate(provider.PersonnalParameter["Licence"], DateTime.Now);
@@ -448,6 +472,12 @@ namespace ObroVia.Controllers
                     cpu = "unknow";
                 }
                 licence = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Const.ServerMaintenanceDirectory, cpu);
+                if (!IsInsideFolder(Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Const.ServerMaintenanceDirectory), licence))
+                {
+                    _logManager.Error($"La licence {cpu} ne désigne pas un dossier de maintenance.");
+                    provider.FileData.ToList().ForEach(file => File.Delete(file.LocalFileName));
+                    return Request.CreateResponse(HttpStatusCode.BadRequest);
+                }
 
                 if (!Directory.Exists(licence))
                 {
