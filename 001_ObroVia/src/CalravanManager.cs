@@ -5,6 +5,7 @@ using ObroVia.Tools.IO;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -473,11 +474,13 @@ namespace ObroVia
                                 continue;
                             }
                             _logManager.Debug("Telechargement en cours de " + file.DisplayName);
-                            var fileStream = File.Create(Path.Combine(_PathPDFBilanDirectory, file.DisplayName));
-                            var download = await _client.Download("\\" + _licence + "\\" + Const.NamePDFBilanDirectory + "\\" + file.DisplayName);
-                            await download.CopyToAsync(fileStream);
-                            fileStream.Flush();
-                            fileStream.Close();
+                            using (var fileStream = File.Create(Path.Combine(_PathPDFBilanDirectory, file.DisplayName)))
+                            using (var download = await _client.Download("\\" + _licence + "\\" + Const.NamePDFBilanDirectory + "\\" + file.DisplayName))
+                            {
+                                await download.CopyToAsync(fileStream);
+                                fileStream.Flush();
+                                fileStream.Close();
+                            }
                             _logManager.Debug("Telechargement fini de " + file.DisplayName + " enregistré dans " + Path.Combine(_PathPDFBilanDirectory, file.DisplayName));
                             // The remote copy is deleted only after the local file is written. If
                             // the download throws, the remote file stays and is fetched again on
@@ -618,7 +621,8 @@ namespace ObroVia
 
         private async Task SendExports()
         {
-            var exports = Directory.GetFiles(_PathExportDirectory);
+            // Files still open are left for the next pass, before anything is deleted on the server.
+            var exports = Directory.GetFiles(_PathExportDirectory).Where(file => !IOTools.IsFileLocked(new FileInfo(file))).ToArray();
             // A new export replaces the server state. Every remote export file is deleted and the
             // Orders folder is dropped and recreated empty before the upload.
             if (exports.Length > 0)

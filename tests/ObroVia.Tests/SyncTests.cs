@@ -50,6 +50,32 @@ namespace ObroVia.Tests
         }
 
         [Fact]
+        public async Task Start_LeavesAnExportStillBeingWritten_AndTheServersState()
+        {
+            using (var sandbox = new Sandbox("LIC45"))
+            {
+                var server = Sandbox.NewFolder();
+                var remote = Sandbox.ServerTree(server, "LIC45");
+                File.WriteAllText(Path.Combine(remote, "Exports", "20261212_export.txt"), "previous");
+                var local = Const.Path_SharedLocalDirectory;
+                Directory.CreateDirectory(Path.Combine(local, "Orders"));
+                File.WriteAllText(Path.Combine(local, "Orders", "20261213_order.txt"), "order");
+                var export = Path.Combine(local, "Exports", "20261213_export.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(export));
+                // The program that writes the export still holds it open.
+                using (var writer = new FileStream(export, FileMode.Create, FileAccess.Write, FileShare.Read))
+                {
+                    writer.WriteByte((byte)'e');
+                    writer.Flush();
+                    await RunSync(server, () => File.Exists(Path.Combine(remote, "Orders", "20261213_order.txt")));
+                }
+
+                Assert.Equal("previous", File.ReadAllText(Path.Combine(remote, "Exports", "20261212_export.txt")));
+                Assert.False(File.Exists(Path.Combine(remote, "Exports", "20261213_export.txt")));
+            }
+        }
+
+        [Fact]
         public async Task PdfIntegration_LetterReference_NameLeavingTheClientFolder_AndTheVg5List()
         {
             using (var sandbox = new Sandbox("LIC43"))
