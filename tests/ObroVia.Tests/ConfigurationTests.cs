@@ -35,9 +35,12 @@ namespace ObroVia.Tests
         [Fact]
         public void GetConfigurationForce_WritesTheStandInsEntryIntoTheConfiguration()
         {
+            var confirmation = Settings.MessageConfirmation;
             try
             {
                 Settings.SaveValue("ConfirmationMessage", "");
+                // A property left null gives no default, so the forced value is written.
+                Settings.MessageConfirmation = null;
 
                 Force(Path.Combine(Sandbox.RepositoryRoot(), "stubs", "configurator"));
 
@@ -48,6 +51,7 @@ namespace ObroVia.Tests
             }
             finally
             {
+                Settings.MessageConfirmation = confirmation;
                 Remove("ConfirmationMessage", "RunningCopyKeyMessage");
             }
         }

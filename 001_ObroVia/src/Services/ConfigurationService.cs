@@ -143,10 +143,10 @@ namespace ObroVia.Services
                 .Where(p => p.GetCustomAttributes(typeof(CustomAttributName)).Count() == 1 && p.GetCustomAttributes(typeof(CustomAttributName)).Any(ca => ((CustomAttributName)ca).Name == nameProperty))
                 .FirstOrDefault();
 
-            // When no public property carries exactly one CustomAttributName with this name,
-            // property is null and the default comes back null, so any non-null forced value
+            // When no public property carries exactly one CustomAttributName with this name, or
+            // when its value is null, the default comes back null, so any non-null forced value
             // differs from it.
-            string defaultValue = property?.GetValue(SauvegardeConfigurationManager.Instance).ToString();
+            string defaultValue = property?.GetValue(SauvegardeConfigurationManager.Instance)?.ToString();
             return defaultValue;
         }
 
