@@ -213,8 +213,8 @@ namespace ObroVia.Tools
         /// <returns>La version.</returns>
         public static string GetVersionSetup(string path)
         {
-            // Reads the version resource of a file, not an MSI property. A blank path or a missing
-            // file returns the Const placeholder instead.
+            // Reads the version resource of a file, not an MSI property. A blank path, a missing
+            // file or a file without a product version returns the Const placeholder instead.
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
                 return Const.VersionSaveBDKappUnknow;
@@ -225,7 +225,7 @@ namespace ObroVia.Tools
                 // from the file version.
                 var fileinfo = FileVersionInfo.GetVersionInfo(path);
                 var version = fileinfo.ProductVersion;
-                return version.Trim();
+                return version?.Trim() ?? Const.VersionSaveBDKappUnknow;
             }
         }
 
@@ -253,7 +253,10 @@ namespace ObroVia.Tools
                         // The native search matches without regard to case.
                         if (displayName != null && displayName.ToUpper().Contains(c_name.ToUpper()))
                         {
-                            return subKey.GetValue("DisplayVersion") as string;
+                            string value = subKey.GetValue("DisplayVersion") as string;
+                            subKey.Close();
+                            key.Close();
+                            return value;
                         }
                         subKey.Close();
                     }
@@ -271,7 +274,10 @@ namespace ObroVia.Tools
                         // This second search is case-sensitive.
                         if (displayName != null && displayName.Contains(c_name))
                         {
-                            return subKey.GetValue("DisplayVersion") as string;
+                            string value = subKey.GetValue("DisplayVersion") as string;
+                            subKey.Close();
+                            key.Close();
+                            return value;
                         }
                         subKey.Close();
                     }
@@ -491,7 +497,7 @@ namespace ObroVia.Tools
             {
                 _logManager.Debug("On desinstalle calravan");
                 UninstallProduct(GetProduct("VegaSynchroBDKapp"));
-                VerifyAndUninstallService("VegaSynchroBDKapp");
+                VerifyAndUninstallService(Const.ServiceName);
             }
             catch (Exception e)
             {
@@ -670,7 +676,10 @@ namespace ObroVia.Tools
                     string displayName = subKey.GetValue("DisplayName") as string;
                     if (displayName != null && displayName.ToUpper().Contains(c_name.ToUpper()))
                     {
-                        return subKey.GetValue("UninstallString") as string;
+                        string value = subKey.GetValue("UninstallString") as string;
+                        subKey.Close();
+                        key.Close();
+                        return value;
                     }
                     subKey.Close();
                 }
@@ -687,7 +696,10 @@ namespace ObroVia.Tools
                     string displayName = subKey.GetValue("DisplayName") as string;
                     if (displayName != null && displayName.Contains(c_name))
                     {
-                        return subKey.GetValue("UninstallString") as string;
+                        string value = subKey.GetValue("UninstallString") as string;
+                        subKey.Close();
+                        key.Close();
+                        return value;
                     }
                     subKey.Close();
                 }

@@ -184,16 +184,18 @@ namespace ObroVia.Tools
                 {
                     try
                     {
-                        var subKey = currentUser.OpenSubKey(subKey_name);
-                        // The match on DisplayName is exact. The subkey name is the package SID
-                        // passed to -p.
-                        if (subKey.GetValue("DisplayName") != null && subKey.GetValue("DisplayName").ToString() == "BDKapp")
+                        using (var subKey = currentUser.OpenSubKey(subKey_name))
                         {
-                            _logManager.Debug("On a trouvé un BDKapp d'installer.");
-                            StartCommandWithoutWindow(file, "LoopbackExempt -a -p=" + subKey_name);
-                            Console.WriteLine(subKey.GetValue("DisplayName").ToString());
-                            // Only the first matching package is exempted.
-                            break;
+                            // The match on DisplayName is exact. The subkey name is the package SID
+                            // passed to -p.
+                            if (subKey.GetValue("DisplayName") != null && subKey.GetValue("DisplayName").ToString() == "BDKapp")
+                            {
+                                _logManager.Debug("On a trouvé un BDKapp d'installer.");
+                                StartCommandWithoutWindow(file, "LoopbackExempt -a -p=" + subKey_name);
+                                Console.WriteLine(subKey.GetValue("DisplayName").ToString());
+                                // Only the first matching package is exempted.
+                                break;
+                            }
                         }
                     }
                     catch (Exception e)
@@ -201,6 +203,7 @@ namespace ObroVia.Tools
                         _logManager.Fatal("Exception dans la boucle de la clé de registre pour le test pour le loopback de bdkapp.", e);
                     }
                 }
+                currentUser.Close();
             }
             catch (Exception e)
             {

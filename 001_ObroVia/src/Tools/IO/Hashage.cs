@@ -77,11 +77,13 @@ namespace ObroVia.Tools.IO
                 }
 
                 // On crée notre hasher.
-                MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
-
-                // On lit le buffer avec l'objet provider
-                // qui va nous donner un tableau de byte hasher.
-                byte[] hashage = provider.ComputeHash(buffer);
+                byte[] hashage;
+                using (MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider())
+                {
+                    // On lit le buffer avec l'objet provider
+                    // qui va nous donner un tableau de byte hasher.
+                    hashage = provider.ComputeHash(buffer);
+                }
 
                 string sb = "";
                 foreach (byte b in hashage)

@@ -43,7 +43,7 @@ namespace ObroVia.Tools.IO
         {
             // A null or empty path is rejected up front, so every later call always has a file
             // name to hand to the profile API.
-            if (string.IsNullOrEmpty(INIPath)) throw new ArgumentNullException("IniFile.ctor : Path to file must be filled", "INIPath");
+            if (string.IsNullOrEmpty(INIPath)) throw new ArgumentNullException("INIPath", "IniFile.ctor : Path to file must be filled");
 
             // Building a FileInfo only checks the path syntax; an invalid path surfaces here as an
             // ArgumentException rather than later from the native calls.

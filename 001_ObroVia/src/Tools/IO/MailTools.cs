@@ -45,9 +45,11 @@ namespace ObroVia.Tools.IO
                     }
 
                     // Port and credentials are left at the SmtpClient defaults.
-                    System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient("mail.mailhost.example");
-                    // On envoi par le serveur.
-                    smtpClient.Send(mail);
+                    using (System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient("mail.mailhost.example"))
+                    {
+                        // On envoi par le serveur.
+                        smtpClient.Send(mail);
+                    }
                 }
                 return true;
             }
