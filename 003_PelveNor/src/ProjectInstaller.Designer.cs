@@ -48,6 +48,7 @@ namespace PelveNor
             }
             finally
             {
+                serviceController.Close();
                 base.Uninstall(savedState);
             }
         }
@@ -96,6 +97,10 @@ namespace PelveNor
                 eventLog.WriteEntry("The service could not be stopped. Please stop the service manually. Error: " + Ex.Message, System.Diagnostics.EventLogEntryType.Error);
                 
             }
+            finally
+            {
+                serviceController.Close();
+            }
             
         }
 
@@ -133,6 +138,10 @@ namespace PelveNor
                 var eventLog = new System.Diagnostics.EventLog();
                 eventLog.Source = eventSourceName;
                 eventLog.WriteEntry("The service could not be started. Please start the service manually. Error: " + Ex.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
+            finally
+            {
+                serviceController.Close();
             }
         }
 
