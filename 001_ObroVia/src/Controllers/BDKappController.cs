@@ -264,7 +264,7 @@ namespace ObroVia.Controllers
                 var ordersDir = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, CalravanConfigurationManager.WsLocal ? "" : licence,
                     Const.NameOrdersDirectory);
                 var path = Path.Combine(ordersDir, namefile);
-                if (!IsInsideFolder(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence))
+                if (!IsLicenceFolder(licence)
                     || !IsInsideFolder(ordersDir, path))
                 {
                     _logManager.Error("Erreur dans AcknowledgeOrder l'un des paramétre est invalide");
@@ -302,7 +302,7 @@ namespace ObroVia.Controllers
                 string exportDir = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, CalravanConfigurationManager.WsLocal ? "" : licence,
                     Const.NameExportDirectory);
                 string path = Path.Combine(exportDir, namefile);
-                if (!IsInsideFolder(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, licence))
+                if (!IsLicenceFolder(licence)
                     || !IsInsideFolder(exportDir, path))
                 {
                     _logManager.Error("Erreur dans AcknowledgeExport l'un des paramétre est invalide");
