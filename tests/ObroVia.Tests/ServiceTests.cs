@@ -12,7 +12,7 @@ namespace ObroVia.Tests
         public void MonoService_StartRunsTheSync_AndTheStopCommandEndsIt()
         {
             var testFolder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
-            var built = Path.Combine(Sandbox.RepositoryRoot(), "003_PelveNor", "bin", testFolder.Parent.Name, testFolder.Name);
+            var built = Path.Combine(Sandbox.RepositoryRoot(), "PelveNor", "bin", testFolder.Parent.Name, testFolder.Name);
             var service = Sandbox.NewFolder();
             IOTools.DirectoryCopy(built, service, false);
             var remote = Sandbox.ServerTree(Sandbox.NewFolder(), "LIC44");
