@@ -252,7 +252,7 @@ namespace ObroVia
                 {
                     // The licence folder is looked up to decide whether the remote tree must be
                     // created.
-                    var folder = await _client.GetFolder("/" + _licence);
+                    await _client.GetFolder("/" + _licence);
                     _errorManager.ReinitNbCommunicationerror();
                 }
                 catch (WebDAVException wex)
@@ -564,7 +564,7 @@ namespace ObroVia
                     // Recreates the remote Orders folder if it is missing, since SendExports may
                     // have deleted it. Other WebDAV errors are ignored and the uploads are still
                     // attempted.
-                    var folder = await _client.GetFolder("/" + _licence + "/" + Const.NameOrdersDirectory);
+                    await _client.GetFolder("/" + _licence + "/" + Const.NameOrdersDirectory);
                     _errorManager.ReinitNbCommunicationerror();
                 }
                 catch (WebDAVException wex)
@@ -610,8 +610,7 @@ namespace ObroVia
             {
                 // Every exception ends here, so callers always see SendOrders complete normally.
                 _logManager.Fatal("Erreur dans l'envoi d'ordres.", ex);
-                var m = "Probléme lors de l'envoi d'un ordre pour " + _licence;
-                SendMailError(m, ex);
+                SendMailError("Probléme lors de l'envoi d'un ordre pour " + _licence, ex);
             }
             finally
             {
@@ -657,7 +656,7 @@ namespace ObroVia
                     _logManager.Fatal("Erreur lors de la tentative de suppression de la suppression du dossier Orders pour ." + _licence, wex);
                     try
                     {
-                        var folder = await _client.GetFolder("/" + _licence + "/" + Const.NameOrdersDirectory);
+                        await _client.GetFolder("/" + _licence + "/" + Const.NameOrdersDirectory);
                         _errorManager.ReinitNbCommunicationerror();
                     }
                     catch (WebDAVException wex2)

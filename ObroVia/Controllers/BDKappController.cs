@@ -416,7 +416,6 @@ namespace ObroVia.Controllers
                 foreach (var file in provider.FileData)
 		        {
 		            var destFileName = Path.Combine(strDir, Const.NamePDFBilanDirectory, Path.GetFileName(file.LocalFileName));
-                    var fileInfo = new FileInfo(file.LocalFileName);
 		            if (File.Exists(destFileName))
 		                _logManager.Warn($"On a essayé de copier un fichier qui existe déja {destFileName}");
 		            else
@@ -444,7 +443,7 @@ namespace ObroVia.Controllers
             try
             {
                 _logManager.Debug("Upload d'un fichier de maintenance");
-                string licence = "";
+                string maintenanceDirectory = "";
                 if (!Request.Content.IsMimeMultipartContent("form-data"))
                 {
                     _logManager.Error("Le média n'est pas supporté et n'est pas bon pour l'upload");
@@ -471,18 +470,18 @@ namespace ObroVia.Controllers
                 {
                     cpu = "unknow";
                 }
-                licence = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Const.ServerMaintenanceDirectory, cpu);
-                if (!IsInsideFolder(Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Const.ServerMaintenanceDirectory), licence))
+                maintenanceDirectory = Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Const.ServerMaintenanceDirectory, cpu);
+                if (!IsInsideFolder(Path.Combine(WSBDKappConfigurationManager.Instance.DirectoryWebDav, Const.ServerMaintenanceDirectory), maintenanceDirectory))
                 {
                     _logManager.Error($"La licence {cpu} ne désigne pas un dossier de maintenance.");
                     provider.FileData.ToList().ForEach(file => File.Delete(file.LocalFileName));
                     return Request.CreateResponse(HttpStatusCode.BadRequest);
                 }
 
-                if (!Directory.Exists(licence))
+                if (!Directory.Exists(maintenanceDirectory))
                 {
                     _logManager.Info($"Création du répertoir de mainteance pour la licence {cpu}.");
-                    Directory.CreateDirectory(licence);
+                    Directory.CreateDirectory(maintenanceDirectory);
                 }
                 _logManager.Debug("On copie le fichier.");
                 string strDir;
@@ -492,13 +491,12 @@ namespace ObroVia.Controllers
                 }
                 else
                 {
-                    strDir = licence;
+                    strDir = maintenanceDirectory;
                 }
 
                 _logManager.Debug($"Le chemin du dossier parent des fichiers :{strDir}");
                 foreach (var file in provider.FileData)
                 {
-                    var fileInfo = new FileInfo(file.LocalFileName);
                     File.Copy(file.LocalFileName, Path.Combine(strDir, Path.GetFileName(file.LocalFileName)));
                     File.Delete(file.LocalFileName);
                 }

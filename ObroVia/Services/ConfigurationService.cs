@@ -146,8 +146,7 @@ namespace ObroVia.Services
             // When no public property carries exactly one CustomAttributName with this name, or
             // when its value is null, the default comes back null, so any non-null forced value
             // differs from it.
-            string defaultValue = property?.GetValue(SauvegardeConfigurationManager.Instance)?.ToString();
-            return defaultValue;
+            return property?.GetValue(SauvegardeConfigurationManager.Instance)?.ToString();
         }
 
         #endregion

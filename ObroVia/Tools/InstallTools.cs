@@ -223,9 +223,7 @@ namespace ObroVia.Tools
             {
                 // ProductVersion is the product version string of the resource, which can differ
                 // from the file version.
-                var fileinfo = FileVersionInfo.GetVersionInfo(path);
-                var version = fileinfo.ProductVersion;
-                return version?.Trim() ?? Const.VersionSaveBDKappUnknow;
+                return FileVersionInfo.GetVersionInfo(path).ProductVersion?.Trim() ?? Const.VersionSaveBDKappUnknow;
             }
         }
 
@@ -531,7 +529,6 @@ namespace ObroVia.Tools
                 {
                     // This assumes a single space between the executable and its switch.
                     var parameter = path.Split(' ')[1];
-                    var UninstalKey = path.Split(' ')[0];
 
                     proc.StartInfo.FileName = Environment.SystemDirectory.ToString() + "\\msiexec.exe";
                     proc.StartInfo.Arguments = " /passive /norestart " + parameter.Replace("/I", "/X");

@@ -31,8 +31,6 @@ namespace ObroVia.Tools
         [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
         public static void StartCalravan()
         {
-            var timeout = TimeSpan.FromMilliseconds(10000);
-
             // Start does not wait for Running. On failure it falls back to the batch file, run
             // elevated through the runas verb.
             using (var service = new ServiceController(_serviceName))
